@@ -48,6 +48,8 @@ namespace LanmeVel
                     GARBEROSocketClient.Connect(ipEndPoint);
 
                     string fromServer = "";
+                    // Keeps a multi-byte UTF-8 character that is split across two receives.
+                    System.Text.Decoder decoder = System.Text.Encoding.UTF8.GetDecoder();
                     // Appends CRLF then the terminator so the server can find the end of the
                     // request.
                     GARBEROSocketClient.Send(LanmeVel.BSCon.StringToBytes(message + "\r\n" + OAClientSocket.SOCKET_TERMINATOR.ToString()));
@@ -64,9 +66,8 @@ namespace LanmeVel
 
                         if (rec > 0)
                         {
-                            // Decoding each chunk separately can split a multi-byte UTF-8
-                            // character across two receives.
-                            fromServer = fromServer + LanmeVel.BSCon.BytesToString(bytesReceived, rec);
+                            char[] chars = new char[decoder.GetCharCount(bytesReceived, 0, rec)];
+                            fromServer = fromServer + new String(chars, 0, decoder.GetChars(bytesReceived, 0, rec, chars, 0));
                             int pos = fromServer.IndexOf(OAClientSocket.SOCKET_TERMINATOR);
 
                             // A terminator at position 0 or 1 does not end the loop, so a reply
@@ -138,7 +139,7 @@ namespace LanmeVel
         }
 
         public static bool TestServer() {
-            return true;
+            return IsPortOpen(Login.GetURL(), Login.GetPort(), TimeSpan.FromSeconds(3));
         }
 
     }

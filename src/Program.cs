@@ -11,10 +11,7 @@ namespace LanmeVel
 {
     class Program
     {
-        /// <summary>
-        /// Twelve-hour format with no AM/PM, so runs twelve hours apart can produce the same stamp.
-        /// </summary>
-        static String nowStamp = DateTime.Now.ToString("yyyyMMddhhmmss");
+        static String nowStamp = DateTime.Now.ToString("yyyyMMddHHmmss");
 
         static List<ScanningFolder> scanningFoldersList = new List<ScanningFolder>();
         static List<FileVariable> fileVariablesList = new List<FileVariable>();
