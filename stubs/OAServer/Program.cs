@@ -44,13 +44,21 @@ namespace OAServer
                 {
                     return;
                 }
-                using (client)
+                try
                 {
-                    NetworkStream stream = client.GetStream();
-                    BsonDocument reply = Answer(ReadRequest(stream));
-                    byte[] bytes = Encoding.UTF8.GetBytes(reply.ToJson());
-                    stream.Write(bytes, 0, bytes.Length);
-                    stream.WriteByte(TERMINATOR);
+                    using (client)
+                    {
+                        NetworkStream stream = client.GetStream();
+                        BsonDocument reply = Answer(ReadRequest(stream));
+                        byte[] bytes = Encoding.UTF8.GetBytes(reply.ToJson());
+                        stream.Write(bytes, 0, bytes.Length);
+                        stream.WriteByte(TERMINATOR);
+                    }
+                }
+                catch (IOException e)
+                {
+                    // A client that left without waiting for its reply, such as a port check.
+                    Console.WriteLine("Connection lost: " + e.Message);
                 }
             }
         }
