@@ -134,26 +134,27 @@ namespace OAServer
                 if (defines == null && steps[i]["method"] == "Defines")
                     defines = steps[i].AsBsonDocument;
             }
+            BsonArray variables = defines == null ? new BsonArray() : defines["variables"].AsBsonArray;
             BsonArray report = new BsonArray();
             BsonArray result = new BsonArray();
             for (int i = 0; i < steps.Count; i++)
             {
                 report.Add("step " + (i + 1) + " " + steps[i]["method"] + " done");
-                result.Add(Object.ReferenceEquals(steps[i], defines) ? defines : Substitute(steps[i], defines));
+                result.Add(Object.ReferenceEquals(steps[i], defines) ? defines : Substitute(steps[i], variables));
             }
             return Reply().Add("report", report).Add("result", new BsonDocument("script", result));
         }
 
         /// <summary>
-        /// Replaces each Defines key by its value in every string, nested documents and arrays
+        /// Replaces each Defines variable's key by its value in every string, nested documents and arrays
         /// included.
         /// </summary>
-        static BsonValue Substitute(BsonValue value, BsonDocument defines)
+        static BsonValue Substitute(BsonValue value, BsonArray variables)
         {
             if (value.IsString)
             {
                 String text = value.AsString;
-                foreach (BsonValue variable in defines == null ? new BsonArray() : defines["variables"].AsBsonArray)
+                foreach (BsonValue variable in variables)
                     text = text.Replace(variable["key"].ToString(), variable["value"].ToString());
                 return text;
             }
@@ -161,14 +162,14 @@ namespace OAServer
             {
                 BsonDocument copy = new BsonDocument();
                 foreach (BsonElement element in value.AsBsonDocument)
-                    copy.Add(element.Name, Substitute(element.Value, defines));
+                    copy.Add(element.Name, Substitute(element.Value, variables));
                 return copy;
             }
             if (value.IsBsonArray)
             {
                 BsonArray copy = new BsonArray();
                 foreach (BsonValue item in value.AsBsonArray)
-                    copy.Add(Substitute(item, defines));
+                    copy.Add(Substitute(item, variables));
                 return copy;
             }
             return value;

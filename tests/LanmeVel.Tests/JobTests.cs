@@ -15,7 +15,7 @@ namespace LanmeVel.Tests
 {
     public class JobTests
     {
-        static readonly (String, String)[] DefaultsThenStart = { ("Fiscal year", "\n"), ("Close period", "yes\n"), ("Start Processing?", "y") };
+        static readonly (String, String)[] DefaultAnswerThenStart = { ("Fiscal year", "\n"), ("Close period", "yes\n"), ("Start Processing?", "y") };
 
         [Fact]
         public void ConfigErrorsEndTheRunWithTheirMessage()
@@ -36,7 +36,7 @@ namespace LanmeVel.Tests
             using (StandIn server = new StandIn())
             using (Workspace space = new Workspace())
             {
-                String output = space.Run("config.json", DefaultsThenStart);
+                String output = space.Run("config.json", DefaultAnswerThenStart);
 
                 Assert.Contains("Found data.txt", output);
                 Assert.Contains("Found Lookup.TXT", output);
@@ -107,7 +107,7 @@ namespace LanmeVel.Tests
             using (Workspace space = new Workspace())
             {
                 space.Script.Add(new BsonDocument("file", "%SRC%"));
-                Assert.Contains("Script Failed", space.Run("config.json", DefaultsThenStart));
+                Assert.Contains("Script Failed", space.Run("config.json", DefaultAnswerThenStart));
                 Assert.Contains("Step 4 has no method", File.ReadAllText(space.PathOf("out", "report.txt_error.txt")));
                 Assert.DoesNotContain("Postman", server.Log);
             }
@@ -120,7 +120,7 @@ namespace LanmeVel.Tests
             using (Workspace space = new Workspace())
             {
                 space.Config["to"] = new BsonArray();
-                Assert.Contains("No Email confirmation requested", space.Run("config.json", DefaultsThenStart));
+                Assert.Contains("No Email confirmation requested", space.Run("config.json", DefaultAnswerThenStart));
                 Assert.DoesNotContain("Postman", server.Log);
             }
         }
