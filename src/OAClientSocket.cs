@@ -41,7 +41,7 @@ namespace LanmeVel
                 IPEndPoint ipEndPoint = new IPEndPoint(ipAddress, destinationPort);
                 // The local endpoint object is built but never bound.
                 IPEndPoint ipLocalEndPoint = new IPEndPoint(ipAddress, 0);
-                Socket GARBEROSocketClient = new Socket(ipAddress.AddressFamily, socketType, protocolType);
+                using Socket GARBEROSocketClient = new Socket(ipAddress.AddressFamily, socketType, protocolType);
 
                 try
                 {

@@ -81,6 +81,12 @@ namespace LanmeVel.Tests
         public String Record(String prefix) => File.ReadAllText(Assert.Single(Directory.GetFiles(PathOf("out"), prefix + "*")));
 
         /// <summary>
+        /// Hours from UTC of the zone the program runs in, where it is now mid-afternoon, so that
+        /// a 12-hour clock would show in its stamps.
+        /// </summary>
+        public static readonly int AfternoonOffset = (15 - DateTime.UtcNow.Hour + 36) % 24 - 12;
+
+        /// <summary>
         /// Writes the config and the script, runs the program with the given arguments and types
         /// each answer once the output holds its prompt; returns all the program printed.
         /// </summary>
@@ -94,6 +100,7 @@ namespace LanmeVel.Tests
             start.ArgumentList.Add("dotnet " + dll + " " + args);
             start.ArgumentList.Add("/dev/null");
             start.Environment["TERM"] = "xterm";
+            start.Environment["TZ"] = "Etc/GMT" + (AfternoonOffset > 0 ? "-" : "+") + Math.Abs(AfternoonOffset);
             StringBuilder output = new StringBuilder();
             using (Process process = Process.Start(start))
             {

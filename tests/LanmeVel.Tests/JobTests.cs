@@ -46,7 +46,7 @@ namespace LanmeVel.Tests
 
                 String stamp = Regex.Match(Path.GetFileName(space.Records().First(f => f.Contains("log_"))), @"\d{14}").Value;
                 DateTime written = DateTime.ParseExact(stamp, "yyyyMMddHHmmss", CultureInfo.InvariantCulture);
-                Assert.True(Math.Abs((DateTime.Now - written).TotalMinutes) < 5, "stamp " + stamp + " is not the local 24-hour time");
+                Assert.True(Math.Abs((DateTime.UtcNow.AddHours(Workspace.AfternoonOffset) - written).TotalMinutes) < 5, "stamp " + stamp + " is not the local 24-hour time");
 
                 BsonArray variables = BsonSerializer.Deserialize<BsonArray>(space.Record("tscript_"))[0]["variables"].AsBsonArray;
                 Assert.Equal(new[] { "%MODE%", "%SRC%", "%REF%", "%REPORT%", "%RUN%", "%YEAR%", "%CLOSE%" }, variables.Select(v => v["key"].AsString));
@@ -130,7 +130,11 @@ namespace LanmeVel.Tests
         {
             Assert.False(OAClientSocket.TestServer());
             Assert.False(OAClientSocket.IsPortOpen(Login.GetURL(), Login.GetPort(), TimeSpan.FromSeconds(1)));
+            GC.Collect();
+            GC.WaitForPendingFinalizers();
+            int handles = Directory.GetFileSystemEntries("/proc/self/fd").Length;
             BsonDocument reply = OAClientSocket.ProcessCall("{\"method\":\"SystemLogin\"}");
+            Assert.Equal(handles, Directory.GetFileSystemEntries("/proc/self/fd").Length);
             Assert.False(reply["executed"].AsBoolean);
             Assert.Equal("Connection to Server Failed", reply["errors"][0]);
             using (new StandIn())
