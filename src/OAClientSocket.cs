@@ -39,8 +39,6 @@ namespace LanmeVel
                 int destinationPort = Login.GetPort();
                 
                 IPEndPoint ipEndPoint = new IPEndPoint(ipAddress, destinationPort);
-                // The local endpoint object is built but never bound.
-                IPEndPoint ipLocalEndPoint = new IPEndPoint(ipAddress, 0);
                 using Socket GARBEROSocketClient = new Socket(ipAddress.AddressFamily, socketType, protocolType);
 
                 try
